@@ -87,6 +87,20 @@ namespace Garrevik.Security.Core
         }
 
         /// <summary>
+        /// Zeroes every bit of r at position bits and above, whole higher words included.
+        /// </summary>
+        public static void Truncate(uint[] r, int bits)
+        {
+            int top = r.Length - 1 - (bits >> 5);
+
+            if (top >= 0)
+            {
+                r[top] &= (1u << bits) - 1;
+                Array.Clear(r, 0, top);
+            }
+        }
+
+        /// <summary>
         /// Adds word by word from the least significant word and returns the carry out, which is 0
         /// or 1. r may be the same array as a or b.
         /// </summary>
@@ -339,6 +353,62 @@ namespace Garrevik.Security.Core
             u[lenU] = (uint)borrow;
 
             return borrow <= 0x7fffffff;
+        }
+
+        /// <summary>
+        /// The mirror of Mulsub: adds v[vIdx..] into the same words of u, carrying into u[uIdx].
+        /// The carry out of u[uIdx] is dropped.
+        /// </summary>
+        private void Add(uint[] u, int uIdx, uint[] v, int vIdx)
+        {
+            ulong carry = 0;
+            int lenV = lastIdx, lenU = n - vIdx + uIdx;
+
+            while (lenV >= vIdx)
+            {
+                carry = (ulong)u[lenU] + v[lenV] + (carry >> 32);
+                u[lenU] = (uint)carry;
+                lenV--;
+                lenU--;
+            }
+
+            u[lenU] += (uint)(carry >> 32);
+        }
+
+        /// <summary>
+        /// Width-w non-adjacent form of k: naf[i] is the digit of 2^i, 0 or odd with |digit| &lt;
+        /// 2^(w-1). Every entry of naf is written, zeros above the top digit. k is left as it was.
+        /// </summary>
+        public void GetNAF(uint[] k, int w, int[] naf)
+        {
+            uint mask = (1u << w) - 1, carry = 0;
+
+            Utils.Copy(k, kNaf);
+            Utils.Copy(zero, zNaf);
+            zNaf[lastIdx] = 1u << w;
+
+            for (int i = 0; i < naf.Length; i++)
+            {
+                int d = 0;
+
+                if ((kNaf[lastIdx] & 1) != 0)
+                {
+                    // k - d clears the low w bits; a negative digit then adds 2^w, whose carry out
+                    // of n words is shifted back in below.
+                    d = (int)(kNaf[lastIdx] & mask);
+                    kNaf[lastIdx] &= ~mask;
+
+                    if (d >= 1 << (w - 1))
+                    {
+                        d -= 1 << w;
+                        carry = Add(kNaf, zNaf, kNaf);
+                    }
+                }
+
+                naf[i] = d;
+                ShiftRight(kNaf, carry, 1, kNaf);
+                carry = 0;
+            }
         }
 
         ////////////////////////////////////////////////////////////////////////////////

@@ -897,6 +897,38 @@ namespace Garrevik.Security.Core
 			return (uint)(-mi);
 		}
 
+		private void ReduceMontgomery(uint[] x, uint[] r)
+		{
+			// x·R^−1 mod p with R = 2^(32·m), m = n − pOffset, the factor ToInternalDomain applies.
+			// Each step adds u·p, u = word·montgomeryConst, to clear the lowest remaining word; the
+			// cleared words are then dropped. aRmt has one spare word for the top carry.
+			int m = n - pOffset;
+			int top = aRmt.Length - 1;
+			Utils.Copy(x, aRmt);
+			for (int i = 0; i < m; i++)
+			{
+				ulong u = aRmt[top - i] * montgomeryConst;
+				ulong c = 0;
+				int j = 0;
+				for (; j < m; j++)
+				{
+					c = u * p[lastIdx - j] + aRmt[top - i - j] + (c >> 32);
+					aRmt[top - i - j] = (uint)c;
+				}
+				for (j = top - i - m; (c >>= 32) != 0; j--)
+				{
+					c += aRmt[j];
+					aRmt[j] = (uint)c;
+				}
+			}
+			Array.Copy(aRmt, pOffset + 1, r, 0, n);
+			// The result is below 2p; a carry past n words lands in aRmt[pOffset].
+			if ((aRmt[pOffset] != 0) || (BigInt.Compare(r, p) >= 0))
+			{
+				bigInt.Subtract(r, p, r);
+			}
+		}
+
 		private void ReduceCrandall2KMC(uint[] x, uint[] r)
 		{
 			uint[] dt = r;
