@@ -279,7 +279,7 @@ namespace Garrevik.Security.Core
                 ulong temp = ((ulong)xnDiv[j] << 32 | xnDiv[j + 1]);
 
                 // Trial quotient digit from the top two dividend words. It can be as large as 2^32
-                // and is corrected below.
+                // + 1 and is corrected below.
                 qhat = temp / mnDiv[k];
                 rhat = temp % mnDiv[k];
 
@@ -292,11 +292,11 @@ namespace Garrevik.Security.Core
                 {
                     // The divisor's second word is used to lower qhat at most twice. Once rhat
                     // reaches 2^32, the test can no longer fail.
-                    if (qhat == 0x100000000L || qhat * mnDiv[k + 1] > ((rhat << 32) | xnDiv[j + 2]))
+                    if (qhat >= 0x100000000L || qhat * mnDiv[k + 1] > ((rhat << 32) | xnDiv[j + 2]))
                     {
                         --qhat;
                         rhat += mnDiv[k];
-                        if (rhat < 0x100000000L && qhat * mnDiv[k + 1] > ((rhat << 32) | xnDiv[j + 2]))
+                        if (rhat < 0x100000000L && (qhat == 0x100000000L || qhat * mnDiv[k + 1] > ((rhat << 32) | xnDiv[j + 2])))
                         {
                             --qhat;
                         }
