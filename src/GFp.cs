@@ -230,10 +230,11 @@ namespace Garrevik.Security.Core
 			}
 			else
 			{
-				// aIPow is used here as scratch for 2^(32·(n−pOffset)) mod p, and invConst becomes
-				// its inverse. This runs before any ModPow, which uses aIPow again.
+				// aIPow is used here as scratch for 2^BitLength(p) mod p, and invConst becomes its
+				// inverse, the power that Invert removes. This runs before any ModPow, which uses
+				// aIPow again.
 				Utils.Copy(zero, dtToDom);
-				dtToDom[n - 1 + pOffset] = 1u;
+				dtToDom[(n << 1) - 1 - (BigInt.BitLength(p) >> 5)] = 1u << BigInt.BitLength(p);
 				bigInt.Divide(dtToDom, p, null, aIPow);
 				BinaryInvert(aIPow, invConst);
 			}

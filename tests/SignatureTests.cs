@@ -21,6 +21,12 @@ namespace Garrevik.Security.Core.Tests
         const string NewQ = "931C6CD4E7FB2F97F7922532A5A17B15BB962A03C1E9F199C03A8A1C8083EAA3";
         const string NewA = "094383F51396654A3B1E8A592D3123E19BDBDE12D55A5F34D2C12FC73087AB32B5CC608EFF76647F7066239FD2FB32F4DD259B5B4D0DE4EDDEDAE6EDA5500BB2";
 
+        // A valid set whose q has 255 bits, generated with python3: q prime, p = kq + 1 prime,
+        // a = 2^((p - 1)/q) mod p.
+        const string P255 = "80D9B5A8366D2D00117BE4E2749BD19528A3262C6A0783B6EDBDDE8E7AE991E5B56ED5D846FA1D00699DE5199B4A755DD6E38C3FAA02629F5062A5436B6F625F";
+        const string Q255 = "6401AA230D084397FB26EC119AE424132EE3090E72266D63553741CE36BE4D27";
+        const string A255 = "73A6E6252B9DAF8BE8EB11A5F2DECFF955DE34CE3FE4D392B55A09A6FAEBAA8F8FF04E0843C38434EB7EB90F8BE8BB169F1E0D1DD7D44DD26A395A296F2D6073";
+
         static readonly SecurePRNG Prng = new SecurePRNG();
 
         static byte[] Hex(string s)
@@ -82,6 +88,13 @@ namespace Garrevik.Security.Core.Tests
             Assert.Equal(NewA, Convert.ToHexString(param.GetA()));
             AssertSignsAndVerifies(param);
             Assert.Same(param, GOST3410Params.GetParams(Hex(NewP), Hex(NewQ), Hex(NewA)));
+        }
+
+        [Fact]
+        public void ASetWhoseQHas255BitsSignsAndVerifies()
+        {
+            // Verify inverts the hash mod q, which must not assume that q fills its top word.
+            AssertSignsAndVerifies(GOST3410Params.GetParams(Hex(P255), Hex(Q255), Hex(A255)));
         }
 
         [Fact]
