@@ -210,11 +210,17 @@ namespace Garrevik.Security.Core
 				// Cached sets are never validated again, and a set that fails validation is never
 				// stored.
 				param.ValidateParams();
-				// Hashtable allows concurrent readers but only one writer, and nothing here
-				// serializes concurrent misses. Two threads adding the same set at once could make
-				// Add throw on a duplicate key.
-				paramStore.Add(param, param);
-				return param;
+				// Hashtable allows concurrent readers but only one writer, so misses add under a
+				// lock. A set that another thread stored meanwhile is returned instead.
+				lock (paramStore)
+				{
+					cachedParam = paramStore[param];
+					if (cachedParam == null)
+					{
+						paramStore.Add(param, param);
+						return param;
+					}
+				}
 			}
 			// On a hit the new instance is dropped, so callers share one object and its
 			// precomputed table.

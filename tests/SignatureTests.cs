@@ -1,5 +1,7 @@
 using System;
 using System.Numerics;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Garrevik.Security.Core.Tests
@@ -88,6 +90,24 @@ namespace Garrevik.Security.Core.Tests
             Assert.Equal(NewA, Convert.ToHexString(param.GetA()));
             AssertSignsAndVerifies(param);
             Assert.Same(param, GOST3410Params.GetParams(Hex(NewP), Hex(NewQ), Hex(NewA)));
+
+            // Threads that miss the cache for one new set at once all get the one stored
+            // instance. OtherA = 2^((p - 1)/q) mod p, computed with python3.
+            const string OtherA = "090FFF039BD1FEA61CE6D99A32CCC448FDABF25B691FE22334BF7EE8C5F0E4E5440BAD0673C59BB058D7913816193B37D4F79386906CCB28B98A833D569132D9";
+            Task<GOST3410Params>[] tasks = new Task<GOST3410Params>[8];
+            using (Barrier start = new Barrier(tasks.Length))
+            {
+                for (int i = 0; i < tasks.Length; i++)
+                {
+                    tasks[i] = Task.Factory.StartNew(() =>
+                    {
+                        start.SignalAndWait();
+                        return GOST3410Params.GetParams(Hex(NewP), Hex(NewQ), Hex(OtherA));
+                    }, TaskCreationOptions.LongRunning);
+                }
+                Task.WaitAll(tasks);
+            }
+            Assert.All(tasks, task => Assert.Same(tasks[0].Result, task.Result));
         }
 
         [Fact]
