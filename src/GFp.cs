@@ -8,7 +8,7 @@ namespace Garrevik.Security.Core
 
 		private static readonly ulong LONG_MASK = 0xffffffffL;
 
-		private static readonly ulong MASK_29_BIT = 536870911ul;
+		private static readonly ulong MASK_29_BIT = 0x1FFFFFFFul;
 
 		private static readonly int WINDOW_WIDTH = 5;
 
@@ -166,19 +166,19 @@ namespace Garrevik.Security.Core
 				// Only 8-word (256-bit) primes get the special reductions. For all-ones upper
 				// words, p = 2^256 − c and crandallConst = c; for example a low word of 0xFFFFFC2F
 				// gives c = 0x3D1.
-				if (p[0] == 4294967295u)
+				if (p[0] == uint.MaxValue)
 				{
 					i = 0;
-					for (; i < lastIdx && p[i] == 4294967295u; i++)
+					for (; i < lastIdx && p[i] == uint.MaxValue; i++)
 					{
 					}
 					if (i == lastIdx)
 					{
-						reductionType = 3;
+						reductionType = CRANDALL_2KMC;
 						crandallConst = (uint)(-p[i]);
 					}
 				}
-				else if (p[0] == 2147483648u)
+				else if (p[0] == 0x80000000u)
 				{
 					i = 1;
 					for (; i < lastIdx && p[i] == 0; i++)
@@ -186,9 +186,9 @@ namespace Garrevik.Security.Core
 					}
 					// For the form 2^255 + c0, c0 must be below 2^31 so that 2·c0 fits in one word
 					// as crandallConst.
-					if (i == lastIdx && p[i] <= 2147483647u)
+					if (i == lastIdx && p[i] <= 0x7FFFFFFFu)
 					{
-						reductionType = 4;
+						reductionType = CRANDALL_2KPC;
 						crandallConst = p[i] * 2;
 					}
 				}
@@ -198,19 +198,19 @@ namespace Garrevik.Security.Core
 				if (useInternalDomain)
 				{
 					// Montgomery form is set up only for the internal instance. A plain division
-					// instance builds one on line 234 and sends ModPow through it.
+					// instance builds one at the end of this constructor and sends ModPow through it.
 					montgomeryConst = GFp.CalculateMontgomeryConst(p);
-					reductionType = 2;
+					reductionType = MONTGOMERY;
 				}
 				else
 				{
-					reductionType = 1;
+					reductionType = DIVISION;
 				}
 			}
 			zero = bigInt.zero;
 			ToInternalDomain(bigInt.one, one);
 			ToInternalDomain(bigInt.two, two);
-			if (reductionType == 2)
+			if (reductionType == MONTGOMERY)
 			{
 				i = 0;
 				// The dividend is 2^(64·(n−pOffset)) − 1, and its remainder plus one gives R² mod
@@ -238,7 +238,7 @@ namespace Garrevik.Security.Core
 				bigInt.Divide(dtToDom, p, null, aIPow);
 				BinaryInvert(aIPow, invConst);
 			}
-			if (reductionType == 1)
+			if (reductionType == DIVISION)
 			{
 				gfMont = new GFp(p, true);
 			}
@@ -251,12 +251,12 @@ namespace Garrevik.Security.Core
 
 		public bool ShouldUseInternalDomain()
 		{
-			return reductionType == 1;
+			return reductionType == DIVISION;
 		}
 
 		public void ToInternalDomain(uint[] a, uint[] r)
 		{
-			if (reductionType == 2)
+			if (reductionType == MONTGOMERY)
 			{
 				Utils.Copy(zero, dtToDom);
 				// Placing a at word offset pOffset in the 2n-word buffer multiplies it by R =
@@ -272,7 +272,7 @@ namespace Garrevik.Security.Core
 
 		public void FromInternalDomain(uint[] x, uint[] r)
 		{
-			if (reductionType == 2)
+			if (reductionType == MONTGOMERY)
 			{
 				ReduceMontgomery(x, r);
 			}
@@ -336,7 +336,7 @@ namespace Garrevik.Security.Core
 		{
 			// Plain division instances convert the bases to Montgomery form, exponentiate there
 			// and convert back. aIPow and yIPow serve only as scratch for this.
-			if (reductionType == 1)
+			if (reductionType == DIVISION)
 			{
 				uint[] xx = aIPow;
 				uint[] yy = yIPow;
@@ -712,8 +712,8 @@ namespace Garrevik.Security.Core
 			// x1Inv = x^(-1) * 2^(alpha)
 			// (mod p)
 			int blength = BigInt.BitLength(p);
-			if (reductionType == 2)
-			{ // Montgomery
+			if (reductionType == MONTGOMERY)
+			{
 				// Multiplying by invConst and then by 2^beta cancels the 2^alpha factor together
 				// with the Montgomery factors the multiplications add.
 				Multiply(x1Inv, invConst, x1Inv);
@@ -971,7 +971,7 @@ namespace Garrevik.Security.Core
 				diff = co - (yc >> 32) - (diff >> 63);
 				// A top value above 2^31 − 1 means the subtraction went negative, so p is added
 				// back once.
-				if ((diff > 2147483647u))
+				if ((diff > 0x7FFFFFFFu))
 				{
 					yc = (ulong)dt[lastIdx] + p[lastIdx];
 					dt[lastIdx] = (uint)yc;
@@ -1005,7 +1005,7 @@ namespace Garrevik.Security.Core
 			// A negative result is negated to its magnitude. If it is at least p it is lowered by
 			// p by subtracting c0 and the 2^255 word, leaving a value that still has to be taken
 			// as the negative residue.
-			if ((acc > 2147483647u))
+			if ((acc > 0x7FFFFFFFu))
 			{
 				acc = 0;
 				i = lastIdx;
@@ -1035,7 +1035,7 @@ namespace Garrevik.Security.Core
 						acc = dt[i] - (acc >> 63);
 						dt[i] = (uint)acc;
 					}
-					dt[0] = (uint)(dt[0] - 2147483648 - (acc >> 63));
+					dt[0] = (uint)(dt[0] - 0x80000000 - (acc >> 63));
 				}
 			}
 			else
@@ -1044,11 +1044,11 @@ namespace Garrevik.Security.Core
 				// that bit. An h of 2^32 is lowered by one so that h·c0 stays inside a 64-bit
 				// product.
 				ulong h = (high << 1) + (dt[0] >> 31);
-				ulong zz0 = dt[0] & 2147483647;
+				ulong zz0 = dt[0] & 0x7FFFFFFF;
 				if ((h == 0x100000000U))
 				{
 					h--;
-					zz0 += 2147483648;
+					zz0 += 0x80000000;
 				}
 				yc = h * (crandallConst >> 1);
 				acc = dt[lastIdx] - (yc & GFp.LONG_MASK);
@@ -1060,11 +1060,11 @@ namespace Garrevik.Security.Core
 					acc = dt[i] - (yc & GFp.LONG_MASK);
 					dt[i] = (uint)acc;
 				}
-				yc = h * 2147483648 + (yc >> 32) + (acc >> 63);
+				yc = h * 0x80000000 + (yc >> 32) + (acc >> 63);
 				acc = dt[0] - (yc & GFp.LONG_MASK);
 				dt[0] = (uint)acc;
 				acc = high - (yc >> 32) - (acc >> 63);
-				if ((acc > 2147483647u))
+				if ((acc > 0x7FFFFFFFu))
 				{
 					acc = 0;
 					i = lastIdx;
@@ -1089,7 +1089,7 @@ namespace Garrevik.Security.Core
 						dt[i] = (uint)acc;
 					}
 					orAll |= dt[0];
-					acc = 2147483648 - dt[0] - (acc >> 63);
+					acc = 0x80000000 - dt[0] - (acc >> 63);
 					dt[0] = (uint)acc;
 					if ((orAll == 0))
 					{
@@ -1275,11 +1275,11 @@ namespace Garrevik.Security.Core
 			// Each cross product is doubled. Shifting the high part by 31 instead of 32 takes out
 			// the doubled carry before the low half is shifted, so no bit is lost.
 			ulong cy = c14 >> 31;
-			c14 = ((c14 & 2147483647) << 1) + (c15 >> 32);
+			c14 = ((c14 & 0x7FFFFFFF) << 1) + (c15 >> 32);
 			ulong carry = cy + (c14 >> 32);
 			ulong c13 = t7 * t5;
 			cy = c13 >> 31;
-			c13 = ((c13 & 2147483647) << 1) + carry;
+			c13 = ((c13 & 0x7FFFFFFF) << 1) + carry;
 			cy += c13 >> 32;
 			c13 = (c13 & GFp.LONG_MASK) + t6 * t6;
 			carry = cy + (c13 >> 32);
@@ -1359,7 +1359,7 @@ namespace Garrevik.Security.Core
 			carry = (cy << 1) + (c4 >> 32);
 			ulong c3 = t2 * t0;
 			cy = c3 >> 31;
-			c3 = ((c3 & 2147483647) << 1) + carry;
+			c3 = ((c3 & 0x7FFFFFFF) << 1) + carry;
 			cy += c3 >> 32;
 			c3 = (c3 & GFp.LONG_MASK) + t1 * t1;
 			carry = cy + (c3 >> 32);
@@ -1367,7 +1367,7 @@ namespace Garrevik.Security.Core
 			// Words are stored most significant first: c0 is the final carry and c15 is the lowest
 			// word.
 			cy = c2 >> 31;
-			c2 = ((c2 & 2147483647) << 1) + carry;
+			c2 = ((c2 & 0x7FFFFFFF) << 1) + carry;
 			carry = cy + (c2 >> 32);
 			ulong c1 = t0 * t0 + carry;
 			ulong c0 = c1 >> 32;
