@@ -431,13 +431,13 @@ namespace Garrevik.Security.Core
                 }
             }
 
-            GFp u = new GFp(n);
-            BigInt precomp = u.bigInt;
+            GFp gfp = new GFp(n);
+            BigInt bigInt = gfp.bigInt;
             uint[] a = new uint[length];
             uint[] m = new uint[length];
             uint[] r1 = new uint[length];
             uint[] r2 = new uint[length];
-            precomp.Subtract(n, precomp.one, a);
+            bigInt.Subtract(n, bigInt.one, a);
             Utils.Copy(a, r1);
 
             int k = 0;
@@ -457,19 +457,19 @@ namespace Garrevik.Security.Core
 
             for (int i = 0, j; i < 50; i++)
             {
-                precomp.GetRandomNumber(rnd, a, r2);
-                u.ModPow(r2, r1, m);
+                bigInt.GetRandomNumber(rnd, a, r2);
+                gfp.ModPow(r2, r1, m);
 
                 // If the first power is neither 1 nor n - 1, up to k - 1 squarings must reach n -
                 // 1. Reaching 1 first, or never reaching n - 1, proves n composite.
-                if (!BigInt.Equals(m, precomp.one) && !BigInt.Equals(m, a))
+                if (!BigInt.Equals(m, bigInt.one) && !BigInt.Equals(m, a))
                 {
                     j = 0;
                     while (++j < k && !BigInt.Equals(m, a))
                     {
-                        u.Square(m, m);
+                        gfp.Square(m, m);
 
-                        if (BigInt.Equals(m, precomp.one))
+                        if (BigInt.Equals(m, bigInt.one))
                         {
                             return false;
                         }

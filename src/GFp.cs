@@ -507,21 +507,20 @@ namespace Garrevik.Security.Core
 			// Entry j is the product of a^(2^(i·d)) over the set bits i of j, with d =
 			// ceil(256/w). Each round squares d more times and doubles the filled part of the
 			// table.
-			int n = (COMB_POW_BITLEN + w - 1) / w;
-			uint[][] rr = r;
+			int d = (COMB_POW_BITLEN + w - 1) / w;
 			Utils.Copy(a, powICombPrec);
-			Utils.Copy(one, rr[0]);
-			Utils.Copy(a, rr[1]);
+			Utils.Copy(one, r[0]);
+			Utils.Copy(a, r[1]);
 			for (int i = 1; i < w; i++)
 			{
 				int width = 1 << i;
-				for (int j = 0; j < n; j++)
+				for (int j = 0; j < d; j++)
 				{
 					Square(powICombPrec, powICombPrec);
 				}
 				for (int h = 0; h < width; h++)
 				{
-					Multiply(rr[h], powICombPrec, rr[width | h]);
+					Multiply(r[h], powICombPrec, r[width | h]);
 				}
 			}
 		}
@@ -572,13 +571,12 @@ namespace Garrevik.Security.Core
 		private void GetWinPrecomp(uint[] a, int w, uint[][] r)
 		{
 			// Slot i holds a^(2i+1), giving 16 odd powers for w = 5.
-			int n = 1 << w - 1;
+			int precompLen = 1 << w - 1;
 			Square(a, sqrWinPrec);
-			uint[][] rr = r;
-			Utils.Copy(a, rr[0]);
-			for (int i = 1; i < n; i++)
+			Utils.Copy(a, r[0]);
+			for (int i = 1; i < precompLen; i++)
 			{
-				Multiply(rr[i - 1], sqrWinPrec, rr[i]);
+				Multiply(r[i - 1], sqrWinPrec, r[i]);
 			}
 		}
 

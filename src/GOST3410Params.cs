@@ -420,9 +420,9 @@ namespace Garrevik.Security.Core
 			uint[] pModq = new uint[32];
 			// Divide is handed a 64-word dividend, so p-1 is widened into a double-length buffer
 			// first.
-			uint[] pProdq = new uint[64];
-			Utils.Copy(pMinusOne, pProdq);
-			bigInt.Divide(pProdq, q, null, pModq);
+			uint[] pMinusOneWide = new uint[64];
+			Utils.Copy(pMinusOne, pMinusOneWide);
+			bigInt.Divide(pMinusOneWide, q, null, pModq);
 			if (!BigInt.Equals(pModq, bigInt.zero))
 			{
 				throw new ArgumentException("parameter q doesn't divide p - 1");
