@@ -125,7 +125,7 @@ namespace Garrevik.Security.Core
                     // Catches wraparound of the N2 addition: a wrapped sum is always smaller than
                     // C1. Adding 1 then makes N2 count modulo 2^32 - 1. Example: 0xFFFFFFFF + C1
                     // wraps to 0x01010103, and the +1 gives 0x01010104.
-                    if ((feed.N2 < C1) && (feed.N2 >= 0))
+                    if (feed.N2 < C1)
                         feed.N2++;
 
                     cipherCycle.Encrypt(feed, gamma, false);
@@ -176,7 +176,7 @@ namespace Garrevik.Security.Core
         {
             feed.N1 += C2;
             feed.N2 += C1;
-            if ((feed.N2 < C1) && (feed.N2 >= 0))
+            if (feed.N2 < C1)
                 feed.N2++;
         }
     }

@@ -69,7 +69,7 @@ namespace Garrevik.Security.Core
         /// <param name="macMode">Если истина, то выполняются 16 циклов для выработки имитовставки, в противном случае - 
         /// полные 32 цикла зашифрования
         /// </param>
-        public void Encrypt(Garrevik.Security.Core.GOST28147CipherBlock src, Garrevik.Security.Core.GOST28147CipherBlock dst, bool macMode)
+        public void Encrypt(GOST28147CipherBlock src, GOST28147CipherBlock dst, bool macMode)
         {
             //Первый цикл
             uint cm = src.N1 + this.k0;
@@ -222,7 +222,7 @@ namespace Garrevik.Security.Core
         /// This is the exact mirror of Encrypt's schedule: k0..k7 once, then k7..k0 three times.
         /// Changing either schedule alone breaks round-tripping through ECB.
         /// </summary>
-        public void Decrypt(Garrevik.Security.Core.GOST28147CipherBlock src, Garrevik.Security.Core.GOST28147CipherBlock dst)
+        public void Decrypt(GOST28147CipherBlock src, GOST28147CipherBlock dst)
         {
             //Первый цикл
             uint cm = src.N1 + this.k0;
