@@ -432,7 +432,7 @@ namespace Garrevik.Security.Core
 								index <<= 1;
 								// The scalar's words are stored most significant first, so the
 								// bit's word is counted from the end of the array.
-								index |= (int)(((uint)(n[bitIndex - (d2 >>5)])  >>d2)  & 1);
+								index |= (int)((n[bitIndex - (d2 >>5)]  >>d2)  & 1);
 								d2 -= d;
 							}
 							AddPoint(P, combComp[index], 1, P);//P+comb[index]; P in internal Montgomery domain 
@@ -545,11 +545,11 @@ namespace Garrevik.Security.Core
     private byte[] ExportPrecomp(ECPoint P)
     {
             int l = BigInt.BitLength(gf.GetOrder());
-            int octetLenCoord = (l + (7)) >> 3;
+            int octetLenCoord = (l + 7) >> 3;
             ECPoint[] comp = P.GetPrecomp();
             int len = comp.Length;
 
-            byte[] temp = new byte[octetLenCoord * ((len << (1)) - 2)];
+            byte[] temp = new byte[octetLenCoord * ((len << 1) - 2)];
             byte[] octet;
             int offset = 0;
             for (int i = 1; i < len; i++)//zero point is not exported
@@ -571,11 +571,11 @@ namespace Garrevik.Security.Core
     private ECPoint[] ImportPrecomp(ECPoint P, byte[] input)
     {
             int l = BigInt.BitLength(gf.GetOrder());
-            int octetLenCoord = (l + (7)) >> 3;
+            int octetLenCoord = (l + 7) >> 3;
             // The entry count is recovered from the size: bytes / coord length = 2(len-1), and +2
             // gives 2len, whose bit length minus 2 is w. With 15 entries of two coordinates, 30 +
             // 2 = 32 gives w = 4.
-            int powerWC = BigInt.BitLength((uint) ((input.Length / octetLenCoord + 2))) - 2;
+            int powerWC = BigInt.BitLength((uint)(input.Length / octetLenCoord + 2)) - 2;
             int lenWC = 1 << powerWC;
             ECPoint[] ret = new ECPoint[lenWC];
             int offset = 0;
@@ -619,14 +619,12 @@ namespace Garrevik.Security.Core
             {
                 ECPoint[] temp = GetCombPrecomp(P, w);
                 P.SetPrecomp(temp);
-                byte[] bytes = ExportPrecomp(P);
-                return bytes;
+                return ExportPrecomp(P);
             }
             else
             {
                 P.SetPrecomp(null);
-                byte[] temp = new byte[0];
-                return temp;
+                return new byte[0];
             }
             
         }
