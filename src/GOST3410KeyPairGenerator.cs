@@ -23,16 +23,15 @@ namespace Garrevik.Security.Core
         {
             uint[] max = this.param.GetInternalQ();
 
-            // Both buffers are sized for 32 uint words, so Q and P must fit in 1024 bits; the
-            // existing note counts 4*8 toward that 32.
-            var mod = new BigInt(32); // 4*8=32
-            var number = new uint[32];
+            // Both buffers are sized for 32 uint words, so Q and P must fit in 1024 bits.
+            var bigInt = new BigInt(32); // 4*8=32
+            var x = new uint[32];
 
             // The private key x is drawn at random below Q, the group order, as read from
             // GetInternalQ.
-            mod.GetRandomNumber(prng, max, number);
+            bigInt.GetRandomNumber(prng, max, x);
 
-            this.privateKey = new GOST3410PrivateKey(this.param, number);
+            this.privateKey = new GOST3410PrivateKey(this.param, x);
             // The public key is always rebuilt from the new private key, so a second Generate call
             // replaces both keys together.
             this.publicKey = GetPublicByPrivate(this.privateKey);
@@ -66,8 +65,6 @@ namespace Garrevik.Security.Core
 
         public static GOST3410PublicKey GetPublicByPrivate(GOST3410PrivateKey key)
         {
-            //ВО КриптоПРО public key - > ключ верификации!!!!!!
-
             //ВО КриптоПРО public key - > ключ верификации!!!!!!
             uint[] privateK = key.GetInternalX();
             GOST3410Params param = key.GetParams();
