@@ -339,9 +339,8 @@ namespace Garrevik.Security.Core
              int combStepP=0;
              int combStepQ=0;
 
-             int Plen=0;
-             int Qlen=0;
-             BigInt BN = gf.bigInt;
+             int combWidthP=0;
+             int combWidthQ=0;
 
        
 
@@ -351,7 +350,7 @@ namespace Garrevik.Security.Core
 
              if ((P != null) && (Pprec == null))
              {
-                        BN.GetNAF(m, WINDOW_WIDTH, nafP);
+                        gf.bigInt.GetNAF(m, WINDOW_WIDTH, nafP);
                         addStepP= BigInt.BitLength(m);
                         
                         gf.ToInternalDomain(P.x, PI.x);
@@ -373,14 +372,14 @@ namespace Garrevik.Security.Core
 
                  // Comb width w is log2 of the table size; with a 256-bit order and w = 4 the comb
                  // runs d = 64 columns, indices 63 down to 0.
-                 Plen = BigInt.BitLength((uint)(Pprec.Length)) - 1;
-                 combStepP = (lm + Plen - 1) / Plen;
+                 combWidthP = BigInt.BitLength((uint)(Pprec.Length)) - 1;
+                 combStepP = (lm + combWidthP - 1) / combWidthP;
                  addStepP = combStepP - 1;
              }
              if (Q != null && (Qprec != null))
              {
-                 Qlen = BigInt.BitLength((uint)(Qprec.Length)) - 1;
-                 combStepQ = (lm + Qlen - 1) / Qlen;
+                 combWidthQ = BigInt.BitLength((uint)(Qprec.Length)) - 1;
+                 combStepQ = (lm + combWidthQ - 1) / combWidthQ;
                  addStepQ = combStepQ - 1;
              }
              // The loop runs over the longer of the two digit sequences so both scalars get all
@@ -397,9 +396,9 @@ namespace Garrevik.Security.Core
                    // first doubling of infinity is harmless.
                    DoublePoint(R, R);//main double cycle
                    if (P != null) 
-				   AdditionStep(R, m, Pprec, combStepP, Plen,nafP ,winCompP, i);
+				   AdditionStep(R, m, Pprec, combStepP, combWidthP,nafP ,winCompP, i);
 				   if (Q != null) 
-				   AdditionStep(R, n, Qprec, combStepQ, Qlen,nafQ ,winCompQ, i);
+				   AdditionStep(R, n, Qprec, combStepQ, combWidthQ,nafQ ,winCompQ, i);
              }
              ToAffine(R);
              gf.FromInternalDomain(R.x, R.x);
